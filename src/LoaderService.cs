@@ -1,4 +1,4 @@
-using TalderixOptimaConnect;
+using FuturitiOptimaConnect;
 using EvraTo_AtomStore;
 using EvraTo_AtomStore.Custom_Objects;
 using System;
@@ -9,7 +9,7 @@ namespace CalsaVo
 {
     public static class LoaderService
     {
-        public static TalderixOptimaConnectService aoc;
+        public static FuturitiOptimaConnectService aoc;
         private static EvraTo_AtomStoreService _atom;
 
 		public const string CopyNrListuFromROToFSSQL = @"				
@@ -155,7 +155,7 @@ END
                 throw new Exception("ConfirmDocument wymagany fileTask.ObjectId");
             }
 
-            var res = aoc.ChangeDocumentState((int)fileTask.ObjectId, TalderixOptimaConnectService.DocumentStates.dsConfirmed);
+            var res = aoc.ChangeDocumentState((int)fileTask.ObjectId, FuturitiOptimaConnectService.DocumentStates.Confirmed);
 
             return res;
         }

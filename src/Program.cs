@@ -465,7 +465,7 @@ namespace CalsaVo
 		{
 			try
 			{
-				string fileLockPath = Settings.recivedProcessingFolder + "\\" + fileInfo.Name;
+				string fileLockPath = Settings.recivedProcessingFolder + "/" + fileInfo.Name;
 
 				if (fileLockPath != fileInfo.FullName)
 				{
@@ -822,7 +822,7 @@ namespace CalsaVo
 								new XElement("Error", error)));
 
 						var bytes = System.Text.Encoding.UTF8.GetBytes(xml.ToString());
-						File.WriteAllBytes(Settings.recivedLoadedFolder + string.Format("\\response_{0}.xml", Path.GetFileNameWithoutExtension(fileInfo.FullName)), bytes);
+						File.WriteAllBytes(Settings.recivedLoadedFolder + string.Format("/response_{0}.xml", Path.GetFileNameWithoutExtension(fileInfo.FullName)), bytes);
                     }
 				}
 				else if (xmlType == XmlFileType.SaveCustomer)
@@ -976,7 +976,7 @@ namespace CalsaVo
 
 					System.Console.WriteLine("Wygenrowany wydruk: " + tempFilePath);
 
-					File.Move(tempFilePath, $"{Path.GetDirectoryName(tempFilePath)}\\{optimaDocumentId}.pdf");
+					File.Move(tempFilePath, $"{Path.GetDirectoryName(tempFilePath)}/{optimaDocumentId}.pdf");
 
 					TryClearTMPFiles();
 				}
@@ -1015,7 +1015,7 @@ namespace CalsaVo
 					}
 
 					print.GenerateInvoicePrintPDF((int)optimaDocumentId, Settings.PrintPDFTempFolder, printId, Settings.DefaultPrint, out tempFilePath);
-					File.Move(tempFilePath, string.Format("{0}\\pdfPrint_{1}.pdf", Path.GetDirectoryName(tempFilePath), optimaDocumentId.ToString()));
+					File.Move(tempFilePath, string.Format("{0}/pdfPrint_{1}.pdf", Path.GetDirectoryName(tempFilePath), optimaDocumentId.ToString()));
 
 					var fileName = Path.GetFileName(tempFilePath);
 
@@ -1120,7 +1120,7 @@ where TrN_TrNID = {0}", optimaDocumentId);
 								new XElement("Error", error)));
 
 						var bytes = System.Text.Encoding.UTF8.GetBytes(xml.ToString());
-						File.WriteAllBytes(Settings.recivedLoadedFolder + string.Format("\\response_{0}.xml", optimaDocumentId), bytes);
+						File.WriteAllBytes(Settings.recivedLoadedFolder + string.Format("/response_{0}.xml", optimaDocumentId), bytes);
 					}
 				}
 				else
@@ -1141,10 +1141,10 @@ where TrN_TrNID = {0}", optimaDocumentId);
 									new XElement("ResultId", result)));
 
 					var bytes = System.Text.Encoding.UTF8.GetBytes(xml.ToString());
-					File.WriteAllBytes(Settings.recivedLoadedFolder + string.Format("\\response_{0}.xml", fileInfo.Name.Replace(".json", "")), bytes);
+					File.WriteAllBytes(Settings.recivedLoadedFolder + string.Format("/response_{0}.xml", fileInfo.Name.Replace(".json", "")), bytes);
 				}
 
-				moveFile(fileInfo.FullName, Settings.recivedLoadedFolder + "\\" + fileInfo.Name, true);
+				moveFile(fileInfo.FullName, Settings.recivedLoadedFolder + "/" + fileInfo.Name, true);
 			}
 			catch (Exception ex)
 			{
@@ -1154,7 +1154,7 @@ where TrN_TrNID = {0}", optimaDocumentId);
 
 				if (!FuturitiOptimaConnectService.IsSystemException(ex))
 				{
-					moveFile(fileInfo.FullName, Settings.recivedBadFolder + "\\" + fileInfo.Name, true);
+					moveFile(fileInfo.FullName, Settings.recivedBadFolder + "/" + fileInfo.Name, true);
 				}
 				else
 				{
@@ -1164,19 +1164,19 @@ where TrN_TrNID = {0}", optimaDocumentId);
 
 					if (timeOffset.TotalDays >= RetryFileProcessingDaysLimit)
 					{
-						moveFile(fileInfo.FullName, Settings.recivedBadFolder + "\\" + fileInfo.Name, true);
+						moveFile(fileInfo.FullName, Settings.recivedBadFolder + "/" + fileInfo.Name, true);
 					}
 				}
 
 				XDocument resultDocument = EvraTo_AtomStoreService.getReturnXML_XDocument(false, ex.Message, criticalError ? -44 : -1);
 
-				string errorFilePath = Settings.recivedBadFolder + "\\" + Path.GetFileNameWithoutExtension(fileInfo.Name) + "_errMsg.xml";
+				string errorFilePath = Settings.recivedBadFolder + "/" + Path.GetFileNameWithoutExtension(fileInfo.Name) + "_errMsg.xml";
 
 				if (File.Exists(errorFilePath))
 				{
 					try
 					{
-						string archiveDirectory = Path.GetDirectoryName(errorFilePath) + "\\" + "archiwum_b\\";
+						string archiveDirectory = Path.GetDirectoryName(errorFilePath) + "/" + "archiwum_b/";
 						if (!Directory.Exists(archiveDirectory))
 						{
 							Directory.CreateDirectory(archiveDirectory);
@@ -1192,7 +1192,7 @@ where TrN_TrNID = {0}", optimaDocumentId);
 
 				resultDocument.Save(errorFilePath);
 
-				string errorFilePath2 = Settings.recivedBadFolder + "\\" + Path.GetFileNameWithoutExtension(fileInfo.Name) + "_errMsg2.txt";
+				string errorFilePath2 = Settings.recivedBadFolder + "/" + Path.GetFileNameWithoutExtension(fileInfo.Name) + "_errMsg2.txt";
 				AResponse response = new AResponse() { Message = ex.Message, OK = false, MessageId = criticalError ? -44 : -1 };
 				using (StreamWriter sw = File.CreateText(errorFilePath2))
 				{

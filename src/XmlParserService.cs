@@ -1,6 +1,6 @@
 using EvraTo_AtomStore;
 using EvraTo_AtomStore.Custom_Objects;
-using TalderixOptimaConnect;
+using FuturitiOptimaConnect;
 using log4net;
 using Newtonsoft.Json;
 using System;
