@@ -81,7 +81,11 @@ namespace CalsaVo.Tests
             }
         }
 
-        public object Scalar(string sql) => Query(sql).Rows.Count == 0 ? null : Query(sql).Rows[0][0];
+        public object Scalar(string sql)
+        {
+            var rows = Query(sql).Rows;
+            return rows.Count == 0 ? null : rows[0][0];
+        }
 
         /// <summary>The ResultId, KbNo, KpNo or Error of a response file in the loaded folder.</summary>
         public string Response(string name, string element) => XDocument.Load(Full("loaded/response_" + name + ".xml")).Root.Element(element).Value;

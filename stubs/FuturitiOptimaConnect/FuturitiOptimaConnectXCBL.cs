@@ -94,9 +94,10 @@ namespace FuturitiOptimaConnect
         }
 
         /// <summary>A sales invoice (FA) with net unit prices.</summary>
-        public static AocsDocument ParseInvoiceXmlToAocsDocument(string fileName)
+        public static AocsDocument ParseInvoiceXmlToAocsDocument(string fileName) => Invoice(XDocument.Load(fileName).Root);
+
+        private static AocsDocument Invoice(XElement root)
         {
-            XElement root = XDocument.Load(fileName).Root;
             XElement header = Find(root, "InvoiceHeader") ?? throw new Exception("Brak elementu InvoiceHeader w fakturze xCBL");
             var customer = Party(Find(header, "BuyerParty"), true);
             return new AocsDocument
@@ -116,7 +117,7 @@ namespace FuturitiOptimaConnect
         public static AocsVatRegister ParseRegInvoiceXmlToAocsVatRegister(string fileName)
         {
             XElement root = XDocument.Load(fileName).Root;
-            AocsDocument invoice = ParseInvoiceXmlToAocsDocument(fileName);
+            AocsDocument invoice = Invoice(root);
             var rates = root.Descendants().Where(e => e.Name.LocalName == "TaxSummary")
                 .Select(t => new AocsVatRegisterRate { Stawka = Number(t, "TaxPercent"), Netto = Number(t, "TaxableAmount"), VAT = Number(t, "TaxAmount") }).ToList();
             if (rates.Count == 0)
