@@ -550,7 +550,7 @@ namespace CalsaVo
 								if (documentRORules.KontrahentSearchByNip)
 								{
 									var nip = document.Kontrahent.NipAuto;
-									string query2 = String.Format(@"select top 1 * from cdn.Kontrahenci with(nolock) where knt_nip = '{0}'", SqlEscape(nip.Replace("-","")));
+									string query2 = String.Format(@"select top 1 * from cdn.Kontrahenci with(nolock) where knt_nip = '{0}'", SqlEscape(nip?.Replace("-","")));
 									var dt2 = aoc.sqlQuery2(query2);
 									if (dt2 == null || dt2.Rows.Count == 0)
 									{
@@ -618,7 +618,7 @@ namespace CalsaVo
 								if (documentRORules.KontrahentSearchByNip)
 								{
 									var nip = document.Kontrahent.NipAuto;
-									string query2 = String.Format(@"select top 1 * from cdn.Kontrahenci with(nolock) where knt_nip = '{0}'", SqlEscape(nip.Replace("-", "")));
+									string query2 = String.Format(@"select top 1 * from cdn.Kontrahenci with(nolock) where knt_nip = '{0}'", SqlEscape(nip?.Replace("-", "")));
 									var dt2 = aoc.sqlQuery2(query2);
 									if (dt2 == null || dt2.Rows.Count == 0)
 									{

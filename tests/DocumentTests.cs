@@ -31,6 +31,9 @@ namespace CalsaVo.Tests
 
             worker.Load("order_2.xml", order);
             Assert.Equal("Dokument o numerze obcym 'ZAM/1' już istnieje", worker.BadMessage("order_2"));
+
+            Assert.Contains("RO/2/2026", worker.Load("order_3.xml", Samples.Order("ZAM/3", "JKOWALSKI", null, Samples.Line("A1", "1", "10.00", "23"))));
+            Assert.Equal("NOWI", worker.Scalar("SELECT Knt_Grupa FROM Kontrahenci WHERE Knt_Kod = 'JKOWALSKI' AND Knt_Nip IS NULL"));
         }
 
         [Fact]
@@ -48,9 +51,9 @@ namespace CalsaVo.Tests
         [Fact]
         public void JsonDocument_OfTheMappedType_OrRefused()
         {
-            var worker = new Worker("AddSalesOrder_CreateArticle=true");
+            var worker = new Worker("AddSalesOrder_CreateArticle=true", "SalesOrder_AddCustomerToGroup=true", "SalesOrder_AddCustomerToGroupWhenNew=true", "SalesOrder_CustomerGroup=NOWI");
             string doc = "{\"DocumentType\": 3, \"DocumentNumber\": \"ZEW/1\", \"Buffor\": false, \"ExpireDate\": \"2099-01-01T00:00:00\","
-                + "\"Customer\": {\"CustomerCode\": \"KLIENT3\", \"CustomerName1\": \" Klient \", \"CustomerNIP\": \"111-222-33-44\"},"
+                + "\"Customer\": {\"CustomerCode\": \"KLIENT3\", \"CustomerName1\": \" Klient \"},"
                 + "\"CustomerRecipient\": {\"CustomerCode\": \"ODB3\", \"CustomerName1\": \"Odbiorca\"},"
                 + "\"DocumentItems\": [{\"ArticleCode\": \"ART1\", \"ArticleName\": \"Towar\", \"Quantity\": 3, \"Price\": 10.0, \"StawkaVat\": 23, \"CurrencyCode\": \"EUR\"}],"
                 + "\"AttributeList\": [{\"AttributeCode\": \"ZRODLO\", \"AttributeValue\": \"sklep\"}]}";
@@ -59,7 +62,7 @@ namespace CalsaVo.Tests
             var row = worker.Query("SELECT TrN_TypDokumentu, TrN_Bufor, TrN_PodID, TrN_OdbID, TrN_Dane FROM TraNag").Rows[0];
             Assert.Equal(302, row[0]);
             Assert.Equal(0, row[1]);
-            Assert.Equal("KLIENT3", worker.Scalar("SELECT Knt_Kod FROM Kontrahenci WHERE Knt_KntId = " + row[2]));
+            Assert.Equal("NOWI", worker.Scalar("SELECT Knt_Grupa FROM Kontrahenci WHERE Knt_Kod = 'KLIENT3' AND Knt_KntId = " + row[2]));
             Assert.Equal("ODB3", worker.Scalar("SELECT Knt_Kod FROM Kontrahenci WHERE Knt_KntId = " + row[3]));
             var document = JsonConvert.DeserializeObject<AocsDocument>((string)row[4]);
             Assert.Equal("EUR", document.WalutaDok);

@@ -9,7 +9,7 @@ namespace CalsaVo.Tests
 <OrderIssueDate>20261201T10:00:00</OrderIssueDate><OrderCurrency><Currency><CurrencyCoded>PLN</CurrencyCoded></Currency></OrderCurrency>
 <OrderParty><BuyerParty><Party><PartyID><Identifier><Ident>{buyer}</Ident></Identifier></PartyID>
 <NameAddress><Name1>Sklep {buyer}</Name1><City>Kraków</City></NameAddress>
-<PartyTaxInformation><TaxIdentifier><Identifier><Ident>{nip}</Ident></Identifier></TaxIdentifier></PartyTaxInformation></Party></BuyerParty></OrderParty></OrderHeader>
+{(nip == null ? "" : $"<PartyTaxInformation><TaxIdentifier><Identifier><Ident>{nip}</Ident></Identifier></TaxIdentifier></PartyTaxInformation>")}</Party></BuyerParty></OrderParty></OrderHeader>
 <OrderDetail><ListOfItemDetail>{string.Concat(lines)}</ListOfItemDetail></OrderDetail></Order>";
         }
 
