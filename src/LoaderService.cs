@@ -240,19 +240,19 @@ END
             // method ObjectTypeId only sets the confirm and settle level.
             var res = aoc.generateFaPa_From_RO((int)fileTask.ObjectId, 1, out InvoiceId);
 
-            // A zero result is taken to mean no invoice id came back, so the tracking number copy
-            // is skipped. Confirmation below still runs with ObjectId 0.
-            if (res != 0)
+            // The call returns a status code; the invoice id comes back in InvoiceId. A zero id
+            // means no invoice came back, so the tracking number copy is skipped.
+            if (InvoiceId != 0)
             {
                 // Ids are formatted into the SQL text, so both must be plain integers. The NULL
                 // and empty checks in the SQL keep an empty tracking number from overwriting the
                 // invoice.
-                var result = aoc.sqlExecuteNonQuery(string.Format(CopyNrListuFromROToFSWithoutWZSQL, fileTask.ObjectId, res));
+                var result = aoc.sqlExecuteNonQuery(string.Format(CopyNrListuFromROToFSWithoutWZSQL, fileTask.ObjectId, InvoiceId));
             }
 
             if (confirm)
             {
-                var confirmFa = ConfirmDocument(new FileTask { ObjectId = res });
+                var confirmFa = ConfirmDocument(new FileTask { ObjectId = InvoiceId });
 
                 if (confirmFa != 0)
                 {
@@ -264,10 +264,10 @@ END
                     // Settlement needs the invoice to be confirmed first, and it needs the payment
                     // estimate created for that invoice. A missing estimate stops the task with an
                     // exception after the invoice already exists and is confirmed.
-                    var invoicePaymentEstimateId = atom.getPaymentEstimateIdByInvoiceId(res);
+                    var invoicePaymentEstimateId = atom.getPaymentEstimateIdByInvoiceId(InvoiceId);
                     if (invoicePaymentEstimateId == null)
                     {
-                        throw new Exception(string.Format("Nie znaleziono preliminarza płatności dla faktury o id: {0}", res));
+                        throw new Exception(string.Format("Nie znaleziono preliminarza płatności dla faktury o id: {0}", InvoiceId));
                     }
 
                     var casCorIDs = atom.getCashBankRecordIdsImportedFromXSaleBySalesOrderId(orderId);
@@ -292,7 +292,7 @@ END
 
 
 
-            return res;
+            return InvoiceId;
         }
 
         public static int GenerateFAFromWZConfirmSettlement(FileTask fileTask)

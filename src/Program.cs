@@ -343,6 +343,7 @@ namespace CalsaVo
 				startInfo.Arguments = comand;
 				procces.StartInfo = startInfo;
 				procces.Start();
+				procces.Dispose();
 			}
 			catch (Exception ex)
 			{
@@ -615,7 +616,7 @@ namespace CalsaVo
 							var dt = aoc.sqlQuery2(query);
 							if (dt == null || dt.Rows.Count == 0)
 							{
-								if (documentRORules.KontrahentSearchByNip)
+								if (rules.KontrahentSearchByNip)
 								{
 									var nip = document.Kontrahent.NipAuto;
 									string query2 = String.Format(@"select top 1 * from cdn.Kontrahenci with(nolock) where knt_nip = '{0}'", SqlEscape(nip?.Replace("-", "")));
@@ -1048,7 +1049,7 @@ namespace CalsaVo
 					try
 					{
 						int paymentFormId = int.Parse(xDoc.Element("Documents").Element("PaymentFormId").Value);
-						decimal value = decimal.Parse(xDoc.Element("Documents").Element("Value").Value.Replace(".", ","));
+						decimal value = decimal.Parse(xDoc.Element("Documents").Element("Value").Value.Replace(".", ","), new System.Globalization.CultureInfo("pl-PL"));
 						string currency = xDoc.Element("Documents").Element("Currency").Value;
 
 						string queryRaport = String.Format(@"select BRa_Akronim from cdn.FormyPlatnosci with (nolock) join cdn.BnkRachunki with(nolock)

@@ -264,7 +264,7 @@ namespace CalsaVo
 
             // Kontrahent is always non-null here because the object initializer creates it.
             // KontrahentOdbiorca, however, is only assigned when aDocument.Customer is present, so
-            // without a Customer the dereference below throws NullReferenceException.
+            // without a Customer no recipient price type is set below.
             if (aocsDoc.Kontrahent.PodmiotGospodarczyBool)
             {
                 if (Settings.DefaultNotDetalPriceTypeId != null)
@@ -285,14 +285,14 @@ namespace CalsaVo
             // When there is no separate recipient, KontrahentOdbiorca is the same object as
             // Kontrahent. In that case this block overwrites the same CenaDomyslnaId that was just
             // set above.
-            if (aocsDoc.KontrahentOdbiorca.PodmiotGospodarczyBool)
+            if (aocsDoc.KontrahentOdbiorca != null && aocsDoc.KontrahentOdbiorca.PodmiotGospodarczyBool)
             {
                 if (Settings.DefaultNotDetalPriceTypeId != null)
                 {
                     aocsDoc.KontrahentOdbiorca.CenaDomyslnaId = Settings.DefaultNotDetalPriceTypeId.Value;
                 }
             }
-            else
+            else if (aocsDoc.KontrahentOdbiorca != null)
             {
                 if (Settings.DefaultDetalPriceTypeId != null)
                 {
@@ -602,7 +602,7 @@ namespace CalsaVo
                             .Select(price => new AocsArticlePrice
                             {
                                 PriceName = price.Element("Name") == null ? String.Empty : price.Element("Name").Value,
-                                Value = decimal.Parse(price.Element("Value").Value.Replace(".", ","))
+                                Value = decimal.Parse(price.Element("Value").Value.Replace(".", ","), new CultureInfo("pl-PL"))
                             })
                             .ToList(),
                     Atrybuty = art.Element("Attributes") == null || art.Element("Attributes").Elements("Attribute") == null ? null :
@@ -836,7 +836,7 @@ namespace CalsaVo
                 DocCurrency = item.Element("Currency") == null ? null : item.Element("Currency").Value,
                 DocumentKBTypeString = item.Element("Type") == null ? null : item.Element("Type").Value,
                 ForeignNumber = item.Element("ForeignNumber") == null ? null : item.Element("ForeignNumber").Value,
-                Value = item.Element("Amount") == null ? Decimal.Zero : decimal.Parse(item.Element("Amount").Value.Replace(".", ",")),
+                Value = item.Element("Amount") == null ? Decimal.Zero : decimal.Parse(item.Element("Amount").Value.Replace(".", ","), new CultureInfo("pl-PL")),
                 DocumentDate = item.Element("Date") == null || String.IsNullOrWhiteSpace(item.Element("Date").Value) ? System.DateTime.Today : System.DateTime.Parse(item.Element("Date").Value),
                 DocDescription = item.Element("Description") == null ? Path.GetFileName(fileName) : item.Element("Description").Value + " " + Path.GetFileName(fileName),
                 AccountCode = item.Element("Registry") == null ? null : item.Element("Registry").Value

@@ -35,6 +35,10 @@ namespace CalsaVo.Tests
 
             worker.Load("kb_5.xml", string.Format(Kb, "KP", "KASA", "1", "").Replace("<CustomerCode>KLIENT1</CustomerCode>", ""));
             Assert.StartsWith("System.Exception: Brak kodu kontrahenta", worker.Response("kb_5", "Error"));
+
+            worker.Lang = "en_US.UTF-8";
+            worker.Load("kb_6.xml", string.Format(Kb, "KP", "KASA", "2.50", ""));
+            Assert.Equal(2.5m, worker.Scalar("SELECT BZp_Kwota FROM BnkZapisy WHERE BZp_Opis = 'kb_6.xml'"));
         }
 
         [Fact]
@@ -53,6 +57,10 @@ namespace CalsaVo.Tests
 
             worker.Load("setSalesOrderPayment_2.xml", "<Documents><DocumentId>1</DocumentId><PaymentFormId>99</PaymentFormId><Value>1</Value><Currency></Currency></Documents>");
             Assert.Equal("Nie udało się pobrać rejestru dla formy płatności o id '99'", worker.Response("1", "Error"));
+
+            worker.Lang = "en_US.UTF-8";
+            worker.Load("setSalesOrderPayment_3.xml", "<Documents><DocumentId>1</DocumentId><PaymentFormId>1</PaymentFormId><Value>2.50</Value><Currency/></Documents>");
+            Assert.Equal(2.5m, worker.Scalar("SELECT BZp_Kwota FROM BnkZapisy WHERE BZp_Kwota < 100"));
         }
 
         [Fact]

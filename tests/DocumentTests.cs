@@ -74,6 +74,7 @@ namespace CalsaVo.Tests
             Assert.StartsWith("Plik stracił ważność", worker.BadMessage("DOC_2"));
             worker.Load("DOC_3.json", doc.Replace("\"DocumentType\": 3,", ""));
             Assert.Equal("Brak lub nieprawidłowy typ dokumentu: ", worker.BadMessage("DOC_3"));
+            Assert.Contains("FA/2/", worker.Load("DOC_4.json", "{\"DocumentType\": 3, \"CustomerId\": 1, \"DocumentItems\": [{\"ArticleCode\": \"ART1\", \"Quantity\": 1}]}"));
         }
 
         [Fact]

@@ -16,6 +16,7 @@ namespace CalsaVo.Tests
 
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "calsavo-" + Guid.NewGuid().ToString("N"));
         public string Output;
+        public string Lang = "pl_PL.UTF-8";
 
         /// <summary>settings: key=value pairs for test.config beside the company FIRMA.</summary>
         public Worker(params string[] settings)
@@ -57,7 +58,7 @@ namespace CalsaVo.Tests
                 WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables["LANG"] = "pl_PL.UTF-8";
+            start.EnvironmentVariables["LANG"] = Lang;
             using (var process = Process.Start(start))
             {
                 process.StandardInput.WriteLine();
