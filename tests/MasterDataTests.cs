@@ -41,11 +41,11 @@ namespace CalsaVo.Tests
             string article = Json(worker, "Towary", "Twr_Dane", "Twr_Kod", "ART2");
             Assert.Contains("\"Nazwa\":\"Druga\"", article);
             Assert.Contains("\"Value\":7.25", article);
+            Assert.Equal("Hello", System.Text.Encoding.ASCII.GetString((byte[])worker.Scalar("SELECT DAB_Wartosc FROM DaneBinarne WHERE DAB_TwrId = 1")));
 
             worker.Lang = "en_US.UTF-8";
             worker.Load("SaveArticle_3.xml", string.Format(file, "Trzecia"));
             Assert.Contains("\"Value\":7.25", Json(worker, "Towary", "Twr_Dane", "Twr_Kod", "ART2"));
-            Assert.Equal("Hello", System.Text.Encoding.ASCII.GetString((byte[])worker.Scalar("SELECT DAB_Wartosc FROM DaneBinarne WHERE DAB_TwrId = 1")));
         }
 
         [Fact]
