@@ -133,15 +133,12 @@ END
 		/// </summary>
 		public static FileTask GetFileTaskFromFile(string fileName)
 		{
-			FileTask fileTask = null;
-
 			var serializer = new JsonSerializer();
 
 			using (var sr = new StringReader(File.ReadAllText(fileName)))
 			using (var reader = new JsonTextReader(sr))
 			{
-				fileTask = serializer.Deserialize<FileTask>(reader);
-				return fileTask;
+				return serializer.Deserialize<FileTask>(reader);
 			}
 		}
 
@@ -155,9 +152,7 @@ END
                 throw new Exception("ConfirmDocument wymagany fileTask.ObjectId");
             }
 
-            var res = aoc.ChangeDocumentState((int)fileTask.ObjectId, FuturitiOptimaConnectService.DocumentStates.Confirmed);
-
-            return res;
+            return aoc.ChangeDocumentState((int)fileTask.ObjectId, FuturitiOptimaConnectService.DocumentStates.Confirmed);
         }
 
         public static int GenerateFA_PAFromRO(FileTask fileTask)
@@ -173,18 +168,14 @@ END
             }
 
             // Only ObjectTypeId 1 gives kind 1; every other value, 0 included, gives kind 2. This
-            // method returns the call result, not the out InvoiceId.
+            // method returns the call result, not the out invoice id.
             if (fileTask.ObjectTypeId == 1)
             {
-                int InvoiceId = 0;
-                var res = aoc.generateFaPa_From_RO((int)fileTask.ObjectId, 1, out InvoiceId);
-                return res;
+                return aoc.generateFaPa_From_RO((int)fileTask.ObjectId, 1, out _);
             }
             else
             {
-                int InvoiceId = 0;
-                var res = aoc.generateFaPa_From_RO((int)fileTask.ObjectId, 2, out InvoiceId);
-                return res;
+                return aoc.generateFaPa_From_RO((int)fileTask.ObjectId, 2, out _);
             }
         }
 
@@ -195,8 +186,7 @@ END
                 throw new Exception("GenerateWZFromRO wymagany fileTask.ObjectId");
             }
 
-            var res = aoc.generateWZ_From_RO((int)fileTask.ObjectId);
-            return res;
+            return aoc.generateWZ_From_RO((int)fileTask.ObjectId);
         }
 
         public static int GeneratePAFromWZ(FileTask fileTask)
@@ -206,8 +196,7 @@ END
                 throw new Exception("GeneratePAFromWZ wymagany fileTask.ObjectId");
             }
 
-            var res = aoc.generatePA_From_WZ((int)fileTask.ObjectId);
-            return res;
+            return aoc.generatePA_From_WZ((int)fileTask.ObjectId);
         }
 
         public static int GenerateFAFromWZ(FileTask fileTask)
@@ -217,8 +206,7 @@ END
                 throw new Exception("GenerateFAFromWZ wymagany fileTask.ObjectId");
             }
 
-            var res = aoc.generateFA_From_WZ((int)fileTask.ObjectId);
-            return res;
+            return aoc.generateFA_From_WZ((int)fileTask.ObjectId);
         }
 
         public static int GenerateFAFromROConfirmSettlement(FileTask fileTask)
@@ -231,14 +219,14 @@ END
             // ObjectTypeId works as a level: null or 0 only generates, 1 also confirms, 2 or more
             // also settles. For example, 2 gives confirm = true and settle = true. Comparing a
             // null int? with > gives false.
-            var confirm = fileTask.ObjectTypeId > 0 ? true : false;
-            var settle = fileTask.ObjectTypeId > 1 ? true : false;
+            var confirm = fileTask.ObjectTypeId > 0;
+            var settle = fileTask.ObjectTypeId > 1;
 
             var orderId = (int)fileTask.ObjectId;
             int InvoiceId = 0;
             // The invoice is generated with kind 1 here, whatever ObjectTypeId holds. In this
             // method ObjectTypeId only sets the confirm and settle level.
-            var res = aoc.generateFaPa_From_RO((int)fileTask.ObjectId, 1, out InvoiceId);
+            aoc.generateFaPa_From_RO(orderId, 1, out InvoiceId);
 
             // The call returns a status code; the invoice id comes back in InvoiceId. A zero id
             // means no invoice came back, so the tracking number copy is skipped.
@@ -247,7 +235,7 @@ END
                 // Ids are formatted into the SQL text, so both must be plain integers. The NULL
                 // and empty checks in the SQL keep an empty tracking number from overwriting the
                 // invoice.
-                var result = aoc.sqlExecuteNonQuery(string.Format(CopyNrListuFromROToFSWithoutWZSQL, fileTask.ObjectId, InvoiceId));
+                aoc.sqlExecuteNonQuery(string.Format(CopyNrListuFromROToFSWithoutWZSQL, fileTask.ObjectId, InvoiceId));
             }
 
             if (confirm)
@@ -302,8 +290,8 @@ END
                 throw new Exception("GenerateFAFromWZ wymagany fileTask.ObjectId");
             }
 
-            var confirm = fileTask.ObjectTypeId > 0 ? true : false;
-            var settle = fileTask.ObjectTypeId > 1 ? true : false;
+            var confirm = fileTask.ObjectTypeId > 0;
+            var settle = fileTask.ObjectTypeId > 1;
 
             var releaseId = (int)fileTask.ObjectId;
             // The tracking number SQL gets the release id as {0}. The SQL then walks relations
@@ -311,7 +299,7 @@ END
             var res = GenerateFAFromWZ(new FileTask { ObjectId = fileTask.ObjectId });
             if (res != 0)
             {
-                var result = aoc.sqlExecuteNonQuery(string.Format(CopyNrListuFromROToFSSQL, fileTask.ObjectId, res));
+                aoc.sqlExecuteNonQuery(string.Format(CopyNrListuFromROToFSSQL, fileTask.ObjectId, res));
             }
 
             if (confirm)
