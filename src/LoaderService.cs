@@ -258,15 +258,15 @@ END
                         throw new Exception(string.Format("Nie znaleziono preliminarza płatności dla faktury o id: {0}", InvoiceId));
                     }
 
-                    var casCorIDs = atom.getCashBankRecordIdsImportedFromXSaleBySalesOrderId(orderId);
+                    var cashBankRecordIds = atom.getCashBankRecordIdsImportedFromXSaleBySalesOrderId(orderId);
 
-                    if (casCorIDs != null && casCorIDs.Count > 0)
+                    if (cashBankRecordIds != null && cashBankRecordIds.Count > 0)
                     {
                         // Each imported cash record is settled against the same payment estimate.
                         // If one settlement throws, the records before it stay settled.
-                        foreach (var casCorId in casCorIDs)
+                        foreach (var cashBankRecordId in cashBankRecordIds)
                         {
-                            InvoiceSettlement(new FileTask { ObjectId = (int)invoicePaymentEstimateId, Object2Id = casCorId });
+                            InvoiceSettlement(new FileTask { ObjectId = (int)invoicePaymentEstimateId, Object2Id = cashBankRecordId });
                         }
                     }
                     else
@@ -327,13 +327,13 @@ END
                         throw new Exception(string.Format("Nie znaleziono preliminarza płatności dla faktury o id: {0}", res));
                     }
 
-                    var casCorIDs = atom.getCashBankRecordIdsImportedFromXSaleBySalesOrderId((int)salesOrderId);
+                    var cashBankRecordIds = atom.getCashBankRecordIdsImportedFromXSaleBySalesOrderId((int)salesOrderId);
 
-                    if (casCorIDs != null && casCorIDs.Count > 0)
+                    if (cashBankRecordIds != null && cashBankRecordIds.Count > 0)
                     {
-                        foreach (var casCorId in casCorIDs)
+                        foreach (var cashBankRecordId in cashBankRecordIds)
                         {
-                            InvoiceSettlement(new FileTask { ObjectId = (int)invoicePaymentEstimateId, Object2Id = casCorId });
+                            InvoiceSettlement(new FileTask { ObjectId = (int)invoicePaymentEstimateId, Object2Id = cashBankRecordId });
                         }
                     }
                     else

@@ -759,8 +759,8 @@ namespace CalsaVo
 				{
 					string error = String.Empty;
 					string documentKB_Number = String.Empty;
-					System.Data.DataTable dataTable1 = null;
-					System.Data.DataTable dataTable2 = null;
+					System.Data.DataTable dtPaymentEstimate = null;
+					System.Data.DataTable dtSettlementDocument = null;
 					string settlementDocumentNumber = null;
 					AocsDocumentKB kbDocument = null;
 					try
@@ -770,21 +770,21 @@ namespace CalsaVo
 
 						if (!String.IsNullOrWhiteSpace(settlementDocumentNumber))
 						{
-							dataTable2 = aoc.sqlQuery2(@"select * from cdn.TraNag with(nolock) where TrN_NumerPelny = '" + SqlEscape(settlementDocumentNumber) + "'");
-							if (dataTable2 == null || dataTable2.Rows.Count == 0)
+							dtSettlementDocument = aoc.sqlQuery2(@"select * from cdn.TraNag with(nolock) where TrN_NumerPelny = '" + SqlEscape(settlementDocumentNumber) + "'");
+							if (dtSettlementDocument == null || dtSettlementDocument.Rows.Count == 0)
 							{
 								throw new Exception("Nie znaleziono dokumentu do rozliczenia o nr " + settlementDocumentNumber + ". Dokument KB nie został dodany");
 							}
-							string sqlCommand = String.Format(@"select top 1 BZd_BZdID, BZd_PodmiotID, BZd_KwotaSys from cdn.BnkZdarzenia with(nolock) where BZd_DokumentID = {0} and BZd_Kierunek = 1 and BZd_DokumentTyp = 1 order by BZd_BZdID desc", dataTable2.Rows[0].Field<int>("TrN_TrNID"));
-							dataTable1 = aoc.sqlQuery2(sqlCommand);
+							string sqlCommand = String.Format(@"select top 1 BZd_BZdID, BZd_PodmiotID, BZd_KwotaSys from cdn.BnkZdarzenia with(nolock) where BZd_DokumentID = {0} and BZd_Kierunek = 1 and BZd_DokumentTyp = 1 order by BZd_BZdID desc", dtSettlementDocument.Rows[0].Field<int>("TrN_TrNID"));
+							dtPaymentEstimate = aoc.sqlQuery2(sqlCommand);
 
 							//check value equality
-							if (dataTable1.Rows[0].Field<decimal>("BZd_KwotaSys") != kbDocument.Value)
+							if (dtPaymentEstimate.Rows[0].Field<decimal>("BZd_KwotaSys") != kbDocument.Value)
 							{
-								throw new Exception(String.Format("Niezgodne kwoty: KP {0}, dokument {1}", kbDocument.Value, dataTable1.Rows[0].Field<decimal>("BZd_KwotaSys")));
+								throw new Exception(String.Format("Niezgodne kwoty: KP {0}, dokument {1}", kbDocument.Value, dtPaymentEstimate.Rows[0].Field<decimal>("BZd_KwotaSys")));
 							}
 
-							documentKB_Number = aoc.SaveDocumetnKB(kbDocument, dataTable2.Rows[0].Field<int>("TrN_TrNID"));
+							documentKB_Number = aoc.SaveDocumetnKB(kbDocument, dtSettlementDocument.Rows[0].Field<int>("TrN_TrNID"));
 						}
 						else
 						{
@@ -800,7 +800,7 @@ namespace CalsaVo
 								aoc.AddKbReport(kbDocument.AccountCode);
 
 								if (!String.IsNullOrWhiteSpace(settlementDocumentNumber))
-									documentKB_Number = aoc.SaveDocumetnKB(kbDocument, dataTable2.Rows[0].Field<int>("TrN_TrNID"));
+									documentKB_Number = aoc.SaveDocumetnKB(kbDocument, dtSettlementDocument.Rows[0].Field<int>("TrN_TrNID"));
 								else
 									documentKB_Number = aoc.SaveDocumetnKB(kbDocument);
 							}
@@ -1031,10 +1031,10 @@ namespace CalsaVo
 				else if (xmlType == XmlFileType.AddOrEditCustomerBankAccount)
 				{
 					XmlParserService parser = new XmlParserService();
-					int knhntId;
-					AocsBankAccount bankAccount = parser.ParseAddEditCustomerBankAccXml(fileInfo.FullName, out knhntId);
+					int customerId;
+					AocsBankAccount bankAccount = parser.ParseAddEditCustomerBankAccXml(fileInfo.FullName, out customerId);
 
-					aoc.AddOrEditCustomerBankAccount(knhntId, bankAccount);
+					aoc.AddOrEditCustomerBankAccount(customerId, bankAccount);
 				}
 				else if (xmlType == XmlFileType.SetSalesOrderPayment)
 				{
