@@ -88,19 +88,19 @@ namespace CalsaVo
 		{
 			System.Console.Out.WriteLine("Logowanie do O!...");
 
-			System.Console.Out.WriteLine($"Moduł KBP - " + Settings.Modul_KBP);
+			System.Console.Out.WriteLine("Moduł KBP - " + Settings.Modul_KBP);
 			FuturitiOptimaConnect.FuturitiOptimaConnectService.modul_KBP = Settings.Modul_KBP;
 
-			System.Console.Out.WriteLine($"Moduł KB - " + Settings.Modul_KB);
+			System.Console.Out.WriteLine("Moduł KB - " + Settings.Modul_KB);
 			FuturitiOptimaConnect.FuturitiOptimaConnectService.modul_KB = Settings.Modul_KB;
 
-			System.Console.Out.WriteLine($"Moduł MAG_HANDEL - " + Settings.Modul_MAG_HANDEL);
+			System.Console.Out.WriteLine("Moduł MAG_HANDEL - " + Settings.Modul_MAG_HANDEL);
 			FuturitiOptimaConnect.FuturitiOptimaConnectService.modul_MAG_HANDEL = Settings.Modul_MAG_HANDEL;
 
-			System.Console.Out.WriteLine($"Moduł HAP - " + Settings.Modul_HAP);
+			System.Console.Out.WriteLine("Moduł HAP - " + Settings.Modul_HAP);
 			FuturitiOptimaConnect.FuturitiOptimaConnectService.modul_HAP = Settings.Modul_HAP;
 
-			System.Console.Out.WriteLine($"Moduł FA - " + Settings.Modul_FA);
+			System.Console.Out.WriteLine("Moduł FA - " + Settings.Modul_FA);
 			FuturitiOptimaConnect.FuturitiOptimaConnectService.modul_FA = Settings.Modul_FA;
 
 			Console.WriteLine("Current Directory: " + Directory.GetCurrentDirectory());
@@ -179,8 +179,7 @@ namespace CalsaVo
 			Mutex mutex = null;
 			try
 			{
-				bool createdNew;
-				mutex = new Mutex(false, string.Format("EvraTo!AtomStoreXmlLoaderWorkerMutex_{0}", Settings.InstanceName), out createdNew, mutexSecurity);
+				mutex = new Mutex(false, string.Format("EvraTo!AtomStoreXmlLoaderWorkerMutex_{0}", Settings.InstanceName), out _, mutexSecurity);
 				try
 				{
 					Console.WriteLine("Czekam na mutex");
@@ -216,7 +215,7 @@ namespace CalsaVo
 				logger.Info("LoaderWorker startuje params:" + String.Join(",", args), null);
 
 				LoadArgsDic(args);
-				if (args.Count() > 0 && (args.Contains("TEST") || args.Contains("TESTLOGIN") || args.Contains("TEST")))
+				if (args.Count() > 0 && (args.Contains("TEST") || args.Contains("TESTLOGIN")))
 				{
 					bool error = false;
 					try
@@ -370,9 +369,8 @@ namespace CalsaVo
 							if (i == limit)
 								break;
 						}
-						catch (Exception exn)
+						catch (Exception)
 						{
-							string errm = exn.Message.ToString();
 						}
 					}
 					if (!File.Exists(newName))
@@ -1015,8 +1013,8 @@ namespace CalsaVo
 						printId = Settings.DefaultPrintIdFS;
 					}
 
-					print.GenerateInvoicePrintPDF((int)optimaDocumentId, Settings.PrintPDFTempFolder, printId, Settings.DefaultPrint, out tempFilePath);
-					File.Move(tempFilePath, string.Format("{0}/pdfPrint_{1}.pdf", Path.GetDirectoryName(tempFilePath), optimaDocumentId.ToString()));
+					print.GenerateInvoicePrintPDF(optimaDocumentId, Settings.PrintPDFTempFolder, printId, Settings.DefaultPrint, out tempFilePath);
+					File.Move(tempFilePath, string.Format("{0}/pdfPrint_{1}.pdf", Path.GetDirectoryName(tempFilePath), optimaDocumentId));
 
 					var fileName = Path.GetFileName(tempFilePath);
 
