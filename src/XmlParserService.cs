@@ -27,7 +27,7 @@ namespace CalsaVo
             public string Content { get; set; }
         }
 
-        #region Private Private Methods
+        #region Private Methods
 
         /// <summary>
         /// This maps the incoming document type onto the target type. An unmapped value or null
@@ -53,7 +53,7 @@ namespace CalsaVo
             throw new Exception(string.Format("Brak lub nieprawidłowy typ dokumentu: {0}", aDocumentType));
         }
 
-        #endregion Private Private Methods
+        #endregion Private Methods
 
         #region Public Methods
 
@@ -62,18 +62,14 @@ namespace CalsaVo
         /// </summary>
         public ADocument LoadFromFile(string fileName)
         {
-            ADocument document = null;
-
             using (StringReader reader = new StringReader(File.ReadAllText(fileName)))
             {
                 using (JsonReader jsonReader = new JsonTextReader(reader))
                 {
                     JsonSerializer serializer = new JsonSerializer();
-                    document = serializer.Deserialize<ADocument>(jsonReader);
+                    return serializer.Deserialize<ADocument>(jsonReader);
                 }
             }
-
-            return document;
         }
 
         /// <summary>
@@ -92,7 +88,7 @@ namespace CalsaVo
                 DocumentType = GetDocumentType(aDocument.DocumentType),
                 MagazynZrodlowy = aDocument.WarehouseCode == null ? Settings.SalesOrderWarehouseCode : aDocument.WarehouseCode,
                 ItemsOnWholeWareshouse = false,
-                OptimaDocumentBufor = aDocument.Buffor ? (int?)1 : 0,
+                OptimaDocumentBufor = aDocument.Buffor ? 1 : 0,
                 NumerObcy = aDocument.DocumentNumber,
                 OpisDok = aDocument.Description,
                 FormaPlatnosci = aDocument.PaymentType,
@@ -310,9 +306,6 @@ namespace CalsaVo
         /// </summary>
         public AocsDocument ParseWZMAG(string fileName)
         {
-            // documentGUID is not used anywhere below.
-            Guid documentGUID = Guid.NewGuid();
-
             using (StringReader reader = new StringReader(File.ReadAllText(fileName)))
             {
                 using (JsonReader jsonReader = new JsonTextReader(reader))
@@ -327,8 +320,8 @@ namespace CalsaVo
                             DocumentType = AocsDocument.DocumentTypes.PZ,
                             MagazynZrodlowy = document.WarehouseCode,
                             ItemsOnWholeWareshouse = true,
-                            OptimaDocumentBufor = document.Buffor ? (int?)1 : 0,
-                            Kontrahent = new AocsCustomer { OptimaId = ((ADocumentHeader)document).CustomerId },
+                            OptimaDocumentBufor = document.Buffor ? 1 : 0,
+                            Kontrahent = new AocsCustomer { OptimaId = document.CustomerId },
                             Atrybuty = new List<AocsAttribute>()
                         };
 
@@ -593,8 +586,8 @@ namespace CalsaVo
                     DostawcaAkronim = art.Element("Supplier") == null ? String.Empty : art.Element("Supplier").Value,
                     Opis = art.Element("Desc") == null ? String.Empty : art.Element("Desc").Value,
                     articleType = art.Element("Type") == null || String.IsNullOrWhiteSpace(art.Element("Type").Value) || art.Element("Type").Value.Trim() == "1" ? AocsArticleTypes.Article : AocsArticleTypes.Service,
-                    VATspr = GetFirstElementValueDecimal(art, "Vat", false) == null ? -1 : (decimal)GetFirstElementValueDecimal(art, "Vat", false),
-                    VATzak = GetFirstElementValueDecimal(art, "Vat", false) == null ? -1 : (decimal)GetFirstElementValueDecimal(art, "Vat", false),
+                    VATspr = GetFirstElementValueDecimal(art, "Vat", false) ?? -1,
+                    VATzak = GetFirstElementValueDecimal(art, "Vat", false) ?? -1,
                     Jednostka = art.Element("MainUnit") == null ? String.Empty : art.Element("MainUnit").Value,
                     WagaKG = GetFirstElementValueDecimal(art, "Weight", false) == null ? -1 : (double)GetFirstElementValueDecimal(art, "Weight", false),
                     ArticlePriceList = art.Element("Prices") == null || art.Element("Prices").Elements("Price") == null ? null :
@@ -680,14 +673,14 @@ namespace CalsaVo
             if (tempIban != null)
             {
                 // Any integer other than 1 means false, so "2" is accepted and gives false.
-                bankAccount.IBAN = tempIban.Value == 1 ? true : false;
+                bankAccount.IBAN = tempIban.Value == 1;
             }
 
-            int? tempDefault = GetFirstElementValueInt(item, "Default", false); ;
+            int? tempDefault = GetFirstElementValueInt(item, "Default", false);
 
             if (tempDefault != null)
             {
-                bankAccount.Domyslny = tempDefault.Value == 1 ? true : false;
+                bankAccount.Domyslny = tempDefault.Value == 1;
             }
 
             return bankAccount;
