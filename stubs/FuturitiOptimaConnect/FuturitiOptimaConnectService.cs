@@ -241,7 +241,7 @@ namespace FuturitiOptimaConnect
             int? paymentFormId = paymentForm == null ? null : db.Id("SELECT FPl_FPlId FROM cdn.FormyPlatnosci WHERE FPl_Nazwa = @p0", paymentForm);
             int id = db.Insert("TraNag", "TrN_TrNID", "TrN_TypDokumentu", type, "TrN_Rodzaj", type * 1000, "TrN_NumerPelny", $"{document.DocumentType}/{n}/{year}",
                 "TrN_NumerObcy", document.NumerObcy, "TrN_PodID", customerId, "TrN_OdbID", recipientId, "TrN_FPlId", paymentFormId, "TrN_Bufor", bufor, "TrN_Dane", Json(document));
-            if (type == 302 || type == 305)
+            if (document.DocumentType == AocsDocument.DocumentTypes.FA || document.DocumentType == AocsDocument.DocumentTypes.PA)
             {
                 decimal gross = (document.Elementy ?? new List<AocsDocumentElement>()).Sum(e =>
                     Math.Round((e.ElemCena ?? 0) * (decimal)e.ElemIlosc * (document.dokumentOdNetto ? 1 + (e.Stawka ?? e.VATspr) / 100 : 1), 2));
